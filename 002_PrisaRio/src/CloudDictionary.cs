@@ -23,7 +23,7 @@ namespace PrisaRio
             try
             {
                 if (string.IsNullOrEmpty(token)) { error = "未登录，无法拉取云端词库"; return -1; }
-                string url = BaseUrl + ApiPrefix + "/translate/?version=" + version;
+                string url = NetUtil.Url(BaseUrl + ApiPrefix + "/translate/?version=" + version);
                 using (HttpClient client = new HttpClient())
                 {
                     client.Timeout = TimeSpan.FromSeconds(90);

@@ -59,7 +59,7 @@ namespace PrisaRio
             NetUtil.EnableModernTls();
             try
             {
-                var url = "https://plugin-vendor.example/api/gh2/version/?version=" + version;
+                var url = NetUtil.Url("https://plugin-vendor.example/api/gh2/version/?version=" + version);
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
                 {
                     var req = new HttpRequestMessage(HttpMethod.Get, url);

@@ -232,7 +232,7 @@ namespace PrisaRio
             else AppendString(sb, value);
         }
 
-        private static void AppendString(StringBuilder sb, string s)
+        internal static void AppendString(StringBuilder sb, string s)
         {
             sb.Append('"');
             if (s != null)

@@ -69,7 +69,7 @@ namespace PrisaRio
             NetUtil.EnableModernTls();
             try
             {
-                string url = "https://www.docs-sync.example/api/gh2/docs/?version=" + version.ToString();
+                string url = NetUtil.Url("https://www.docs-sync.example/api/gh2/docs/?version=" + version.ToString());
                 using (var http = new System.Net.Http.HttpClient())
                 {
                     http.Timeout = TimeSpan.FromSeconds(120);
