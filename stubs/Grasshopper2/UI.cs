@@ -214,7 +214,7 @@ namespace Grasshopper2.UI
         /// <summary>A help page window.</summary>
         internal void ShowHelp(string name, string content)
         {
-            Popup(ref _help, new EF.Form { Title = "Help: " + name, Content = new EF.Label { Text = (content ?? "").TrimEnd() } });
+            Popup(ref _help, new EF.Form { Title = name, Content = new EF.Label { Text = (content ?? "").TrimEnd() } });
         }
     }
 }
