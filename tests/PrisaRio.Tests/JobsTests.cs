@@ -47,6 +47,54 @@ namespace PrisaRio.Tests
             Assert.Equal(1, Out.Install(blocked));
         }
 
+        static string Shell(string script, string display)
+        {
+            var psi = new System.Diagnostics.ProcessStartInfo("bash", "-c \"" + script + "\"")
+            { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = Encoding.UTF8 };
+            psi.EnvironmentVariables["DISPLAY"] = display;
+            using (var p = System.Diagnostics.Process.Start(psi))
+            {
+                string s = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return s;
+            }
+        }
+
+        /// <summary>Without /s the installer shows its message box (under Xvfb); OK ends it with its exit code.</summary>
+        [Fact]
+        public void InstallerShowsItsMessageUnlessSilent()
+        {
+            const string display = ":93";
+            using (var xvfb = new Running(new System.Diagnostics.ProcessStartInfo("Xvfb", display + " -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
+            {
+                foreach (var blocked in new[] { false, true })
+                {
+                    string home = Out.NewHome();
+                    if (blocked)
+                    {
+                        Directory.CreateDirectory(Path.Combine(home, ".config"));
+                        File.WriteAllText(Path.Combine(home, ".config", "Grasshopper2"), "a file");
+                    }
+                    var psi = Out.Mono("PrisaRioSetup.exe", "", home);
+                    psi.EnvironmentVariables["DISPLAY"] = display;
+                    using (var setup = System.Diagnostics.Process.Start(psi))
+                    {
+                        string names = "";
+                        for (int i = 0; i < 150 && !names.Contains("锦鸡 安装程序"); i++)
+                        {
+                            System.Threading.Thread.Sleep(200);
+                            names = Shell("for w in $(xdotool search --onlyvisible --name ''); do xdotool getwindowname $w; done", display);
+                        }
+                        Assert.Contains("锦鸡 安装程序", names);
+                        Assert.False(setup.HasExited);
+                        Shell("xdotool key Return", display);
+                        Assert.True(setup.WaitForExit(20000));
+                        Assert.Equal(blocked ? 1 : 0, setup.ExitCode);
+                    }
+                }
+            }
+        }
+
         [Fact]
         public void HostLoadsTheInstalledPlugInAndItsMenuWorks()
         {
