@@ -49,13 +49,8 @@ namespace PrisaRio
             NetUtil.EnableModernTls();
             try
             {
-                var body = new StringBuilder("{\"account\":");
-                CommandHandler.AppendString(body, id);
-                body.Append(",\"password\":");
-                CommandHandler.AppendString(body, pwd);
-                body.Append('}');
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) })
-                using (var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json"))
+                using (var content = new StringContent(JsonObject("account", id, "password", pwd), Encoding.UTF8, "application/json"))
                 using (var resp = http.PostAsync(NetUtil.Url(LoginUrl), content).Result)
                 {
                     var o = MiniJson.Parse(resp.Content.ReadAsStringAsync().Result) as Dictionary<string, object>;
@@ -118,16 +113,23 @@ namespace PrisaRio
         {
             try
             {
-                var sb = new StringBuilder("{\"token\":");
-                CommandHandler.AppendString(sb, Token);
-                sb.Append(",\"name\":");
-                CommandHandler.AppendString(sb, DisplayName);
-                sb.Append(",\"account\":");
-                CommandHandler.AppendString(sb, Identifier);
-                sb.Append('}');
-                File.WriteAllText(SessionPath, sb.ToString(), new UTF8Encoding(false));
+                File.WriteAllText(SessionPath, JsonObject("token", Token, "name", DisplayName, "account", Identifier), new UTF8Encoding(false));
             }
             catch (Exception e) { Log.Warn("保存会话失败: " + e.Message); }
+        }
+
+        /// <summary>{"k1":"v1",…} from key, value pairs.</summary>
+        internal static string JsonObject(params string[] pairs)
+        {
+            var sb = new StringBuilder("{");
+            for (int i = 0; i < pairs.Length; i += 2)
+            {
+                if (i > 0) sb.Append(',');
+                CommandHandler.AppendString(sb, pairs[i]);
+                sb.Append(':');
+                CommandHandler.AppendString(sb, pairs[i + 1]);
+            }
+            return sb.Append('}').ToString();
         }
 
         static string Str(Dictionary<string, object> d, string key)

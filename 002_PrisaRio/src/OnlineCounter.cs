@@ -23,13 +23,9 @@ namespace PrisaRio
             NetUtil.EnableModernTls();
             try
             {
-                var body = new StringBuilder("{\"client\":");
-                CommandHandler.AppendString(body, ClientId);
-                body.Append(",\"version\":");
-                CommandHandler.AppendString(body, typeof(OnlineCounter).Assembly.GetName().Version.ToString());
-                body.Append('}');
+                string body = AuthService.JsonObject("client", ClientId, "version", typeof(OnlineCounter).Assembly.GetName().Version.ToString());
                 using (var http = new HttpClient { Timeout = TimeSpan.FromSeconds(15) })
-                using (var content = new StringContent(body.ToString(), Encoding.UTF8, "application/json"))
+                using (var content = new StringContent(body, Encoding.UTF8, "application/json"))
                 using (var resp = http.PostAsync(NetUtil.Url(Url), content).Result)
                     Log.Info("在线统计: " + resp.Content.ReadAsStringAsync().Result);
             }
