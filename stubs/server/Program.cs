@@ -268,68 +268,11 @@ namespace VendorServer
             return sb.Append('"').ToString();
         }
 
-        // A flat JSON object of scalars (strings, numbers, booleans, null); null if malformed or nested.
+        // A JSON object, or null when the body is not one (read with the plug-in's own MiniJson).
         static Dictionary<string, object> ParseObject(string s)
         {
-            try
-            {
-                int i = 0;
-                var o = new Dictionary<string, object>(StringComparer.Ordinal);
-                Ws(s, ref i);
-                if (s[i++] != '{') return null;
-                Ws(s, ref i);
-                if (s[i] == '}') return o;
-                while (true)
-                {
-                    Ws(s, ref i);
-                    var key = Str(s, ref i);
-                    Ws(s, ref i);
-                    if (s[i++] != ':') return null;
-                    Ws(s, ref i);
-                    if (s[i] == '"') o[key] = Str(s, ref i);
-                    else
-                    {
-                        int start = i;
-                        while (i < s.Length && ",}".IndexOf(s[i]) < 0 && !char.IsWhiteSpace(s[i])) i++;
-                        var t = s.Substring(start, i - start);
-                        double d;
-                        if (t == "null") o[key] = null;
-                        else if (t == "true" || t == "false") o[key] = t == "true";
-                        else if (double.TryParse(t, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out d)) o[key] = d;
-                        else return null;
-                    }
-                    Ws(s, ref i);
-                    var c = s[i++];
-                    if (c == '}') return o;
-                    if (c != ',') return null;
-                }
-            }
-            catch { return null; }
-        }
-
-        static void Ws(string s, ref int i) { while (i < s.Length && char.IsWhiteSpace(s[i])) i++; }
-
-        static string Str(string s, ref int i)
-        {
-            if (s[i++] != '"') throw new FormatException();
-            var sb = new StringBuilder();
-            while (true)
-            {
-                char c = s[i++];
-                if (c == '"') return sb.ToString();
-                if (c != '\\') { sb.Append(c); continue; }
-                c = s[i++];
-                switch (c)
-                {
-                    case 'n': sb.Append('\n'); break;
-                    case 'r': sb.Append('\r'); break;
-                    case 't': sb.Append('\t'); break;
-                    case 'b': sb.Append('\b'); break;
-                    case 'f': sb.Append('\f'); break;
-                    case 'u': sb.Append((char)Convert.ToInt32(s.Substring(i, 4), 16)); i += 4; break;
-                    default: sb.Append(c); break;
-                }
-            }
+            try { return PrisaRio.MiniJson.Parse(s) as Dictionary<string, object>; }
+            catch (FormatException) { return null; }
         }
     }
 }
