@@ -67,6 +67,9 @@ namespace PrisaRio.Tests
             const string display = ":93";
             using (var xvfb = new Running(new System.Diagnostics.ProcessStartInfo("Xvfb", display + " -screen 0 1024x768x24") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }))
             {
+                // Xvfb may take a while to answer: the installer fails at once without a display
+                for (int i = 0; i < 150 && Shell("xdotool getdisplaygeometry 2>/dev/null", display).Trim() == ""; i++)
+                    System.Threading.Thread.Sleep(200);
                 foreach (var blocked in new[] { false, true })
                 {
                     string home = Out.NewHome();
