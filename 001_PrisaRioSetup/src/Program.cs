@@ -30,16 +30,14 @@ namespace PrisaRioSetup
                 Assembly asm = Assembly.GetExecutingAssembly();
                 foreach (string resName in asm.GetManifestResourceNames())
                 {
-                    // Keep only the last two dot-separated segments of the resource name
-                    // as the physical file name.
+                    // Strip the default namespace and folder prefix of the resource name to get
+                    // the physical file name.
                     string fileName = resName;
-                    // Embedded resource names usually carry the default namespace and folder as
-                    // dot-separated prefixes, e.g. "PrisaRioSetup.Files.PrisaRio.rhp" becomes
-                    // "PrisaRio.rhp". A name with no dot gives lastDot -1, so the LastIndexOf call
-                    // below throws.
-                    int lastDot = fileName.LastIndexOf('.');
-                    int prevDot = fileName.LastIndexOf('.', lastDot - 1);
-                    if (prevDot >= 0) fileName = fileName.Substring(prevDot + 1);
+                    // Embedded resource names carry them as dot-separated prefixes, e.g.
+                    // "PrisaRioSetup.Files.PrisaRio.rhp" becomes "PrisaRio.rhp", and a name with
+                    // dots of its own such as "PrisaRioSetup.Files.Eto.Forms.dll" keeps them.
+                    const string prefix = "PrisaRioSetup.Files.";
+                    if (fileName.StartsWith(prefix, StringComparison.Ordinal)) fileName = fileName.Substring(prefix.Length);
 
                     // Only .rhp and .dll resources are unpacked; any other embedded resource is
                     // skipped.
