@@ -25,6 +25,7 @@ namespace PrisaRio
         static bool _saved, _savedMaximized, _savedFloating;
         static System.Drawing.Rectangle _savedRect = System.Drawing.Rectangle.Empty;
         static IntPtr _savedOwner = IntPtr.Zero;
+        static bool _ownerSaved;
         static WindowState _savedEditorState;
         static IntPtr _viewportTop = IntPtr.Zero;
 
@@ -104,9 +105,11 @@ namespace PrisaRio
                 _viewportTop = viewTop;
 
                 // The previous owner is saved only once per session, so later retries do not
-                // record the editor itself as the owner that Restore goes back to.
-                if (owner != IntPtr.Zero && _savedOwner == IntPtr.Zero)
+                // record the editor itself as the owner that Restore goes back to, even when the
+                // saved owner is zero.
+                if (owner != IntPtr.Zero && !_ownerSaved)
                 {
+                    _ownerSaved = true;
                     _savedOwner = GetWindowLongPtr(viewTop, GWLP_HWNDPARENT);
                     SetWindowLongPtr(viewTop, GWLP_HWNDPARENT, owner);
                 }
@@ -165,6 +168,7 @@ namespace PrisaRio
                 // The owner and handle are cleared so that the next Enable captures them again
                 // from scratch.
                 _savedOwner = IntPtr.Zero;
+                _ownerSaved = false;
                 _viewportTop = IntPtr.Zero;
                 Log.Info("画布最大化 + 视口浮窗: 关");
             }

@@ -26,6 +26,8 @@ namespace PrisaRio
         /// </summary>
         static readonly TimeSpan CaptureInterval = TimeSpan.FromMilliseconds(400);
         static Eto.Drawing.Bitmap _lastFrame;
+        // 小窗显示时按 CaptureInterval 周期重绘画布，画布空闲时也更新帧
+        static UITimer _repaint;
 
         public static bool Visible { get { return _visible; } }
 
@@ -39,6 +41,16 @@ namespace PrisaRio
             _visible = !_visible;
             Log.Info("内嵌 Rhino 视图: " + (_visible ? "开" : "关"));
             try { Editor.Instance?.Canvas?.Invalidate(); } catch { }
+            try
+            {
+                if (_repaint == null)
+                {
+                    _repaint = new UITimer { Interval = CaptureInterval.TotalSeconds };
+                    _repaint.Elapsed += (s, e) => { if (_visible) try { Editor.Instance?.Canvas?.Invalidate(); } catch { } };
+                }
+                if (_visible) _repaint.Start(); else _repaint.Stop();
+            }
+            catch (System.Exception ex) { Log.Warn("内嵌视图重绘定时器失败: " + ex.Message); }
         }
 
         static void EnsureHooked()

@@ -68,15 +68,16 @@ namespace PrisaRio
             File.WriteAllBytes(tmp, final);
             try
             {
-                // File.Move on .NET Framework cannot overwrite, so the target is deleted first; if
-                // the move then fails the temp file is removed and the dictionary is lost without
-                // any error.
-                if (File.Exists(path)) File.Delete(path);
-                File.Move(tmp, path);
+                // File.Move on .NET Framework cannot overwrite, so an existing file is swapped by
+                // File.Replace; if that fails the old file stays, the temp file is removed and the
+                // error reaches the caller.
+                if (File.Exists(path)) File.Replace(tmp, path, null);
+                else File.Move(tmp, path);
             }
             catch
             {
                 try { if (File.Exists(tmp)) File.Delete(tmp); } catch { }
+                throw;
             }
         }
 

@@ -158,12 +158,13 @@ namespace PrisaRio
         {
             string path = DbPath;
             int total = 0;
-            // The header counts are totals taken before filtering. Entries with an empty key or
-            // value, or in an unknown bucket, are not written, so the count can be higher than the
-            // records present.
-            foreach (var bucket in entries.Values) total += bucket.Count;
+            // The header counts take only what is written below: entries with an empty key or
+            // value, or in an unknown bucket, are left out of both.
+            foreach (var bucket in entries)
+                if (KindNamesByIndex.ContainsValue(bucket.Key)) total += Writable(bucket.Value);
             int docTotal = 0;
-            foreach (var bucket in docs.Values) docTotal += bucket.Count;
+            foreach (var bucket in docs)
+                if (bucket.Key == "term" || bucket.Key == "spec" || bucket.Key == "topic") docTotal += Writable(bucket.Value);
 
             var kindIndex = new Dictionary<string, int>(StringComparer.Ordinal)
             {
@@ -221,9 +222,17 @@ namespace PrisaRio
                 payload = ms.ToArray();
             }
 
-            // Write failures are only logged, so callers cannot tell that the cache was not saved.
+            // Write failures are logged and passed on, so callers can report that the cache was not saved.
             try { DictCrypto.EncryptToFile(path, payload, AuthService.Token); }
-            catch (Exception ex) { Log.Warn("写入词库失败: " + ex.Message); }
+            catch (Exception ex) { Log.Warn("写入词库失败: " + ex.Message); throw; }
+        }
+
+        static int Writable(Dictionary<string, string> bucket)
+        {
+            int n = 0;
+            foreach (var entry in bucket)
+                if (!string.IsNullOrEmpty(entry.Key) && !string.IsNullOrEmpty(entry.Value)) n++;
+            return n;
         }
 
         // Index → section name, for reads

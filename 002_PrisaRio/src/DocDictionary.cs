@@ -227,8 +227,8 @@ namespace PrisaRio
             // The scan normalises every key on each miss, so its cost grows with table size.
             foreach (var pair in table)
             {
-                // An empty name after normalisation can match a key that also normalises to empty.
-                if (Normalise(pair.Key) == nameN) { translation = pair.Value; return true; }
+                // A name that normalises to empty matches nothing, as in TryGetTerm.
+                if (nameN.Length > 0 && Normalise(pair.Key) == nameN) { translation = pair.Value; return true; }
             }
             translation = null;
             return false;

@@ -130,6 +130,8 @@ namespace PrisaRio
             catch { return false; }
 
             var lines = original.Replace("\r\n", "\n").Split('\n');
+            // The empty piece after a final newline is no line; every line is written back with its own.
+            if (lines.Length > 1 && lines[lines.Length - 1].Length == 0) Array.Resize(ref lines, lines.Length - 1);
 
             // 1. Lines before the first field header are kept as a preamble.
             var preamble = new List<string>();

@@ -30,15 +30,17 @@ namespace PrisaRio
                 return;
             }
             _cts = new CancellationTokenSource();
-            // Start is a no-op while the loop task is still running.
-            _loop = Task.Run(() => LoopAsync(_cts.Token));
+            // Start is a no-op while the loop task is still running. The token is taken now, so a
+            // later Stop or Start cannot hand this loop another run's source.
+            var token = _cts.Token;
+            _loop = Task.Run(() => LoopAsync(token));
             Log.Info(@"IPC 启动，管道名 \\.\pipe\" + PipeName);
         }
 
         public static void Stop()
         {
-            // Stop does not wait for the loop; it only cancels, so a loop blocked in a read ends
-            // when the pipe closes.
+            // Stop does not wait for the loop; it only cancels, and the cancel ends a session that
+            // waits for a line and closes its pipe, which frees the single instance for the next Start.
             try { _cts?.Cancel(); _cts?.Dispose(); } catch { }
             _cts = null;
             _loop = null;
@@ -87,7 +89,13 @@ namespace PrisaRio
             using (var writer = new StreamWriter(pipe, new UTF8Encoding(false), 4096, leaveOpen: true) { AutoFlush = true })
             {
                 string line;
-                while (!token.IsCancellationRequested && (line = await reader.ReadLineAsync().ConfigureAwait(false)) != null)
+                // ReadLineAsync takes no token, so the wait for a line also ends on cancel; the
+                // outer using then closes the pipe.
+                Task<string> read;
+                Task cancelled = Task.Delay(Timeout.Infinite, token);
+                while (!token.IsCancellationRequested
+                       && await Task.WhenAny(read = reader.ReadLineAsync(), cancelled).ConfigureAwait(false) == read
+                       && (line = await read.ConfigureAwait(false)) != null)
                 {
                     var response = CommandHandler.Handle(line);
                     await writer.WriteLineAsync(response).ConfigureAwait(false);

@@ -46,14 +46,20 @@ namespace PrisaRio
                 return 0;
             }
 
-            // 构建 ID→对象 映射（扫描所有打开的文档）
+            // 构建 ID→对象 映射（扫描所有打开的文档，含组件端口）
             var idMap = new Dictionary<Guid, IDocumentObject>();
             foreach (var doc in Document.AllDocuments)
             {
                 if (doc == null) continue;
                 foreach (var obj in EnumerateObjects(doc))
+                {
                     if (obj != null && !idMap.ContainsKey(obj.InstanceId))
                         idMap[obj.InstanceId] = obj;
+                    // Ports are remembered under their own ids by LocaliseParameter.
+                    if (obj is Component comp)
+                        foreach (var pp in comp.Parameters)
+                            if (pp != null && !idMap.ContainsKey(pp.InstanceId)) idMap[pp.InstanceId] = pp;
+                }
             }
 
             int restored = 0;

@@ -46,6 +46,11 @@ namespace PrisaRio.Tests
             Assert.Equal("点", DictStore.ReadAll()["names"]["Point"]);
             Assert.Equal("[plural]\n向量", DictStore.ReadDocs()["term"]["Vector"]);
             Assert.Equal("点", PluginState.ReloadDictionary(null).Name("Point"));
+            var ui = Table("names", "Point", "点");
+            ui["names"]["Blank"] = "";
+            ui["unknown"] = new Dictionary<string, string> { { "X", "叉" } };
+            DictStore.WriteAll(ui, Table("term", "Vector", "向量"));
+            Assert.Equal("向量", DictStore.ReadDocs()["term"]["Vector"]); // skipped records are not counted
 
             Assert.Equal("另一个用户", AuthService.Login("other@example.com", "otherpass", out err));
             Assert.Empty(DictStore.ReadAll()["names"]);
