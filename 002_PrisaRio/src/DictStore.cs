@@ -157,20 +157,24 @@ namespace PrisaRio
                                     Dictionary<string, Dictionary<string, string>> docs)
         {
             string path = DbPath;
-            int total = 0;
-            // The header counts take only what is written below: entries with an empty key or
-            // value, or in an unknown bucket, are left out of both.
-            foreach (var bucket in entries)
-                if (KindNamesByIndex.ContainsValue(bucket.Key)) total += Writable(bucket.Value);
-            int docTotal = 0;
-            foreach (var bucket in docs)
-                if (bucket.Key == "term" || bucket.Key == "spec" || bucket.Key == "topic") docTotal += Writable(bucket.Value);
-
             var kindIndex = new Dictionary<string, int>(StringComparer.Ordinal)
             {
                 { "names", KindNames }, { "ports", KindPorts }, { "chapters", KindChapters },
                 { "menus", KindMenus }, { "infos", KindInfos }, { "ui", KindUi }
             };
+            var docKind = new Dictionary<string, int>(StringComparer.Ordinal)
+            {
+                { "term", KindTerm }, { "spec", KindSpec }, { "topic", KindTopic }
+            };
+
+            int total = 0;
+            // The header counts take only what is written below: entries with an empty key or
+            // value, or in an unknown bucket, are left out of both.
+            foreach (var bucket in entries)
+                if (kindIndex.ContainsKey(bucket.Key)) total += Writable(bucket.Value);
+            int docTotal = 0;
+            foreach (var bucket in docs)
+                if (docKind.ContainsKey(bucket.Key)) docTotal += Writable(bucket.Value);
 
             byte[] payload;
             using (var ms = new MemoryStream())
@@ -198,10 +202,6 @@ namespace PrisaRio
                 // The doc count is written between the two sections. ReadDocs depends on this
                 // exact position.
                 bw.Write(docTotal);
-                var docKind = new Dictionary<string, int>(StringComparer.Ordinal)
-                {
-                    { "term", KindTerm }, { "spec", KindSpec }, { "topic", KindTopic }
-                };
                 foreach (var kv in docs)
                 {
                     int kind;
