@@ -55,7 +55,7 @@ namespace PrisaRio
             sb.Append('{');
             // raw=true writes the value unquoted, as for JSON booleans and numbers.
             AppendPair(sb, "ok", "true", true);
-            AppendPair(sb, "pipe", "gh2zh");
+            AppendPair(sb, "pipe", IpcServer.PipeName);
             AppendPair(sb, "dictionary_path", d?.SourcePath ?? "");
             AppendPair(sb, "dictionary_entries", (d?.TotalEntries ?? 0).ToString(), true);
             AppendPair(sb, "dictionary_loaded_at", d?.LoadedAt.ToString("yyyy-MM-dd HH:mm:ss") ?? "");

@@ -118,8 +118,7 @@ namespace PrisaRio
                 {
                     // Installed rules are cleared before the organisation is swapped; the property
                     // is set by reflection and skipped if it is absent or read-only.
-                    var lrProp = tabs.GetType().GetProperty("LoadedRules",
-                        BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic);
+                    var lrProp = tabs.GetType().GetProperty("LoadedRules", Inst);
                     if (lrProp != null && lrProp.CanWrite)
                         lrProp.SetValue(tabs, Grasshopper2.UI.TabbedPanel.Rules.Empty, null);
                 }
@@ -222,8 +221,7 @@ namespace PrisaRio
                 Grasshopper2.UI.TabbedPanel.Composition org = null;
                 // The field name contains a non-ASCII trailing character and must match the target
                 // exactly; Organisation is the fallback if it is not found.
-                try { org = tabs.GetType().GetField("_organisationʺ",
-                    BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)?.GetValue(tabs)
+                try { org = tabs.GetType().GetField("_organisationʺ", Inst)?.GetValue(tabs)
                     as Grasshopper2.UI.TabbedPanel.Composition; }
                 catch { }
                 if (org == null) org = tabs.Organisation;

@@ -74,8 +74,8 @@ namespace PrisaRio
             // searched; stops at the first type that declares Nomen.
             for (Type t = typeof(ObjectProxy).BaseType; t != null && t != typeof(object); t = t.BaseType)
             {
-                _nomenField = t.GetField("<Nomen>k__BackingField", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
-                _searchableField = t.GetField("<SearchableNomen>k__BackingField", BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Instance);
+                _nomenField = t.GetField("<Nomen>k__BackingField", Inst);
+                _searchableField = t.GetField("<SearchableNomen>k__BackingField", Inst);
                 if (_nomenField != null) break;
             }
             if (_nomenField == null)
@@ -162,8 +162,7 @@ namespace PrisaRio
 
                 // Builds a fresh layout from the proxies' current Nomen values; without it a
                 // restart is needed to show the change.
-                MethodInfo createLayout = typeof(Editor).GetMethod("CreateCurrentLayout",
-                    BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                MethodInfo createLayout = typeof(Editor).GetMethod("CreateCurrentLayout", Inst);
                 if (createLayout == null)
                 {
                     Log.Warn("未找到 CreateCurrentLayout，重启 GH2 后生效");
@@ -180,8 +179,7 @@ namespace PrisaRio
                     if (reordered != null) comp = reordered;
                 }
 
-                PropertyInfo pOrg = tc.GetType().GetProperty("Organisation",
-                    BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                PropertyInfo pOrg = tc.GetType().GetProperty("Organisation", Inst);
                 if (pOrg == null || !pOrg.CanWrite)
                 {
                     Log.Warn("TabControl.Organisation 不可写");
@@ -194,8 +192,7 @@ namespace PrisaRio
                     // cleared so they do not override the rebuilt Chinese layout.
                     if (_original.Count > 0)
                     {
-                        PropertyInfo pLoaded = tc.GetType().GetProperty("LoadedRules",
-                            BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                        PropertyInfo pLoaded = tc.GetType().GetProperty("LoadedRules", Inst);
                         if (pLoaded != null && pLoaded.CanRead)
                         {
                             if (!_rulesSaved)
@@ -245,8 +242,7 @@ namespace PrisaRio
                     {
                         // When the field is still empty, applying the loaded rules fills it, and
                         // the read is tried again.
-                        var mApply = tc.GetType().GetMethod("ApplyLoadedRules",
-                            BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+                        var mApply = tc.GetType().GetMethod("ApplyLoadedRules", Inst);
                         if (mApply != null) mApply.Invoke(tc, null);
                         if (fOrg != null) comp = fOrg.GetValue(tc) as Composition;
                     }
@@ -371,8 +367,7 @@ namespace PrisaRio
                     if (_rulesSaved)
                     {
                         TabControl tc = Editor.Instance?.Tabs;
-                        var pLoaded = tc?.GetType().GetProperty("LoadedRules",
-                            BindingFlags.NonPublic | BindingFlags.Public | BindingFlags.Instance);
+                        var pLoaded = tc?.GetType().GetProperty("LoadedRules", Inst);
                         if (pLoaded != null && pLoaded.CanWrite && _savedRules != null)
                             pLoaded.SetValue(tc, _savedRules, null);
                     }
