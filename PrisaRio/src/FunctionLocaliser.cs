@@ -281,7 +281,7 @@ namespace PrisaRio
                         foreach (var cs in cn.Sections)
                             if (!secs.Contains(cs)) secs.Add(cs);
                         chapters.Add(new Grasshopper2.UI.TabbedPanel.CompositionChapter(
-                            cn.Name, (Grasshopper2.Prose.Text)enCh, cn.Colour, secs.ToArray()));
+                            cn.Name, enCh, cn.Colour, secs.ToArray()));
                     }
                 }
                 // Chapters missing from the captured order are appended at the end, so no function

@@ -106,7 +106,9 @@ namespace PrisaRio
                     status.Text = "登录中…";
 
                     // 放到后台跑 Login，点"登录"不会立刻关闭窗口，登录成功后窗口才会关闭.
-                    var task = System.Threading.Tasks.Task.Run(() =>
+                    // The task is never awaited. Errors in Login surface only through err or an
+                    // unobserved task.
+                    System.Threading.Tasks.Task.Run(() => // 异步执行, 不等待
                     {
                         string err;
                         // Runs off the UI thread so the dialog stays responsive. On failure the
@@ -140,9 +142,6 @@ namespace PrisaRio
                         }
                         catch { loginBtn.Enabled = true; }
                     });
-                    // The task is never awaited. Errors in Login surface only through err or an
-                    // unobserved task.
-                    _ = task; // 异步执行, 不等待
                 };
 
                 cancel.Click += (s, e) => { try { form.Close(false); } catch { } };
