@@ -23,7 +23,7 @@ namespace PrisaRio
         /// </summary>
         static bool _active;
         static bool _saved, _savedMaximized, _savedFloating;
-        static System.Drawing.Rectangle _savedRect = System.Drawing.Rectangle.Empty;
+        static Rectangle _savedRect = Rectangle.Empty;
         static IntPtr _savedOwner = IntPtr.Zero;
         static bool _ownerSaved;
         static WindowState _savedEditorState;
@@ -223,10 +223,10 @@ namespace PrisaRio
             catch { return IntPtr.Zero; }
         }
 
-        static System.Drawing.Rectangle GetWindowRect(IntPtr hwnd)
+        static Rectangle GetWindowRect(IntPtr hwnd)
         {
-            try { RECT r; if (GetWindowRect(hwnd, out r)) return new System.Drawing.Rectangle(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top); } catch { }
-            return System.Drawing.Rectangle.Empty;
+            try { RECT r; if (GetWindowRect(hwnd, out r)) return new Rectangle(r.Left, r.Top, r.Right - r.Left, r.Bottom - r.Top); } catch { }
+            return Rectangle.Empty;
         }
 
         [StructLayout(LayoutKind.Sequential)]

@@ -65,10 +65,10 @@ namespace PrisaRio
             foreach (string t in AllTables) wanted[t] = new Dictionary<string, string>(StringComparer.Ordinal);
 
             int added = 0;
-            foreach (System.Collections.Generic.KeyValuePair<string, object> kv in rootMap)
+            foreach (KeyValuePair<string, object> kv in rootMap)
             {
                 // 顶层每个值是一个条目数组
-                System.Collections.Generic.List<object> items = kv.Value as System.Collections.Generic.List<object>;
+                List<object> items = kv.Value as List<object>;
                 if (items == null) continue;
                 foreach (object itemObj in items)
                 {
@@ -81,7 +81,7 @@ namespace PrisaRio
                     if (string.IsNullOrEmpty(index)) continue;
 
                     string table = null, key = null;
-                    foreach (System.Collections.Generic.KeyValuePair<string, string> pr in PrefixToTable)
+                    foreach (KeyValuePair<string, string> pr in PrefixToTable)
                     {
                         // The first matching prefix wins; no prefix is a prefix of another, so the
                         // order of the dictionary does not affect the result.
@@ -142,7 +142,7 @@ namespace PrisaRio
             return sb.ToString();
         }
 
-        static readonly System.Collections.Generic.Dictionary<string, string> PrefixToTable = new System.Collections.Generic.Dictionary<string, string>(StringComparer.Ordinal)
+        static readonly Dictionary<string, string> PrefixToTable = new Dictionary<string, string>(StringComparer.Ordinal)
         {
             { "gh2:battery:", "names" },
             { "gh2:ports:", "ports" },

@@ -36,11 +36,11 @@ namespace PrisaRio
             {
                 canvas.PopulateContextMenu += OnPopulateContextMenu;
                 _hooked = true;
-                PrisaRio.Log.Info("电池/端口右键弹窗汉化已挂接");
+                Log.Info("电池/端口右键弹窗汉化已挂接");
             }
             catch (Exception ex)
             {
-                PrisaRio.Log.Error("电池/端口右键弹窗汉化挂接失败", ex);
+                Log.Error("电池/端口右键弹窗汉化挂接失败", ex);
             }
         }
 
@@ -49,7 +49,7 @@ namespace PrisaRio
             // Only acts when the menu came back empty, which is the case where the host shows an
             // input panel instead of a menu.
             if (e?.Menu != null && e.Menu.Items.Count > 0) return;
-            if (!PrisaRio.AutoLocaliser.Enabled) return;
+            if (!AutoLocaliser.Enabled) return;
 
             int count = TryLocalise();
 
@@ -71,7 +71,7 @@ namespace PrisaRio
                     }
                     catch (Exception ex)
                     {
-                        PrisaRio.Log.Warn("弹窗汉化重试失败: " + ex.Message);
+                        Log.Warn("弹窗汉化重试失败: " + ex.Message);
                     }
                 });
             }
@@ -83,7 +83,7 @@ namespace PrisaRio
         /// </summary>
         private static int TryLocalise()
         {
-            var dict = PrisaRio.PluginState.Dictionary;
+            var dict = PluginState.Dictionary;
             if (dict == null || dict.TotalEntries == 0) return 0;
 
             // Window enumeration and control edits both go through the UI thread, since Eto
@@ -104,14 +104,14 @@ namespace PrisaRio
                     }
                     catch (Exception ex)
                     {
-                        PrisaRio.Log.Warn("弹窗内容汉化失败: " + ex.Message);
+                        Log.Warn("弹窗内容汉化失败: " + ex.Message);
                     }
                 }
                 return n;
             }, 0);
 
             if (count > 0)
-                PrisaRio.Log.Info($"[panel] 电池/端口右键弹窗汉化 {count} 条（面板 {forms.Count} 个）");
+                Log.Info($"[panel] 电池/端口右键弹窗汉化 {count} 条（面板 {forms.Count} 个）");
             return count;
         }
 
@@ -135,12 +135,12 @@ namespace PrisaRio
                     list.Add(f);
                 }
 
-                if (PrisaRio.Localiser.Verbose)
-                    PrisaRio.Log.Info($"[panel] 窗口扫描: 窗体 {totalForms} 个, 命中输入面板 {list.Count} 个");
+                if (Localiser.Verbose)
+                    Log.Info($"[panel] 窗口扫描: 窗体 {totalForms} 个, 命中输入面板 {list.Count} 个");
             }
             catch (Exception ex)
             {
-                PrisaRio.Log.Warn("枚举窗口失败: " + ex.Message);
+                Log.Warn("枚举窗口失败: " + ex.Message);
             }
             return list;
         }
@@ -240,8 +240,8 @@ namespace PrisaRio
         /// Weak keys let bars be collected with their panels while still remembering which ones
         /// already carry the tooltip handler.
         /// </summary>
-        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Grasshopper2.UI.Toolbar.Bar, object> _tooltipHooked
-            = new System.Runtime.CompilerServices.ConditionalWeakTable<Grasshopper2.UI.Toolbar.Bar, object>();
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Bar, object> _tooltipHooked
+            = new System.Runtime.CompilerServices.ConditionalWeakTable<Bar, object>();
 
         private static int LocaliseBar(Bar bar, ChineseDictionary dict)
         {
@@ -303,8 +303,8 @@ namespace PrisaRio
                             if (nomenChanged)
                             {
                                 itemCount++;
-                                if (PrisaRio.Localiser.Verbose)
-                                    PrisaRio.Log.Info($"[bar] '{eName}' -> '{tName ?? eName}'");
+                                if (Localiser.Verbose)
+                                    Log.Info($"[bar] '{eName}' -> '{tName ?? eName}'");
                             }
                         }
                     }
@@ -482,19 +482,19 @@ namespace PrisaRio
                         // Recomputes the stored label width from the frame's own static font so
                         // the longer or shorter Chinese title is not clipped; the 6 adds padding,
                         // for example a 40-wide string gets 46.
-                        _nfWidthField.SetValue(frame, (float)sz.Width + 6f);
+                        _nfWidthField.SetValue(frame, sz.Width + 6f);
                     }
                 }
 
                 frame.Invalidate();
 
-                if (PrisaRio.Localiser.Verbose)
-                    PrisaRio.Log.Info($"[frame] '{text}' -> '{trans}'");
+                if (Localiser.Verbose)
+                    Log.Info($"[frame] '{text}' -> '{trans}'");
                 return 1;
             }
             catch (Exception ex)
             {
-                PrisaRio.Log.Warn($"分组标题汉化失败 '{text}': " + ex.Message);
+                Log.Warn($"分组标题汉化失败 '{text}': " + ex.Message);
                 return 0;
             }
         }

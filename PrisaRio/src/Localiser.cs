@@ -258,11 +258,11 @@ namespace PrisaRio
             var objects = doc?.Objects;
             if (objects == null) yield break;
 
-            System.Collections.Generic.IEnumerable<IDocumentObject> src = null;
+            IEnumerable<IDocumentObject> src = null;
             try { src = objects.PrimaryAndSecondary; } catch (Exception ex) { Log.Warn("PrimaryAndSecondary 不可用: " + ex.Message); }
             if (src != null)
             {
-                System.Collections.Generic.IEnumerator<IDocumentObject> it = null;
+                IEnumerator<IDocumentObject> it = null;
                 try { it = src.GetEnumerator(); } catch (Exception ex) { Log.Warn("PrimaryAndSecondary 枚举失败: " + ex.Message); }
                 if (it != null)
                 {
@@ -281,11 +281,11 @@ namespace PrisaRio
                 }
             }
 
-            System.Collections.Generic.IEnumerable<IDocumentObject> fw = null;
+            IEnumerable<IDocumentObject> fw = null;
             try { fw = objects.Forwards; } catch (Exception ex) { Log.Warn("Forwards 不可用: " + ex.Message); }
             if (fw != null)
             {
-                System.Collections.Generic.IEnumerator<IDocumentObject> it = null;
+                IEnumerator<IDocumentObject> it = null;
                 try { it = fw.GetEnumerator(); } catch (Exception ex) { Log.Warn("Forwards 枚举失败: " + ex.Message); }
                 if (it != null)
                 {

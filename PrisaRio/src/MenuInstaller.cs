@@ -692,7 +692,7 @@ namespace PrisaRio
         /// 汉化开/关翻译时刷新菜单对象的缓存显示文本。
         /// 用反射调用菜单对象自身的 CacheNamesAndInfos / TranslateNamesAndInfos（若存在）。失败则记录并忽略。
         /// </summary>
-        static void TryRefreshMenuCache(Eto.Forms.MenuBar menu)
+        static void TryRefreshMenuCache(MenuBar menu)
         {
             try
             {
