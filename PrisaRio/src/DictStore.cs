@@ -74,18 +74,18 @@ namespace PrisaRio
                     for (int i = 0; i < count; i++)
                     {
                         int kind = br.ReadByte();
-                        int a = br.ReadInt32();
-                        int b = br.ReadInt32();
-                        string ko = Encoding.UTF8.GetString(br.ReadBytes(a));
-                        string cn = Encoding.UTF8.GetString(br.ReadBytes(b));
+                        int enLength = br.ReadInt32();
+                        int cnLength = br.ReadInt32();
+                        string en = Encoding.UTF8.GetString(br.ReadBytes(enLength));
+                        string cn = Encoding.UTF8.GetString(br.ReadBytes(cnLength));
                         string name;
                         // Records of unknown kind are skipped after their bytes are read, so the
                         // stream stays aligned for the next record.
                         if (!KindNamesByIndex.TryGetValue(kind, out name)) continue;
-                        if (string.IsNullOrEmpty(ko) || string.IsNullOrEmpty(cn)) continue;
+                        if (string.IsNullOrEmpty(en) || string.IsNullOrEmpty(cn)) continue;
                         // A repeated key overwrites the earlier one, so the last record in the
                         // file wins.
-                        buckets[name][ko] = cn;
+                        buckets[name][en] = cn;
                     }
                 }
             }
@@ -123,24 +123,24 @@ namespace PrisaRio
                     for (int i = 0; i < uiCount; i++)
                     {
                         br.ReadByte();
-                        int a = br.ReadInt32();
-                        int b = br.ReadInt32();
-                        br.ReadBytes(a);
-                        br.ReadBytes(b);
+                        int enLength = br.ReadInt32();
+                        int cnLength = br.ReadInt32();
+                        br.ReadBytes(enLength);
+                        br.ReadBytes(cnLength);
                     }
                     int count = br.ReadInt32();
                     for (int i = 0; i < count; i++)
                     {
                         int kind = br.ReadByte();
-                        int a = br.ReadInt32();
-                        int b = br.ReadInt32();
-                        string ko = Encoding.UTF8.GetString(br.ReadBytes(a));
-                        string cn = Encoding.UTF8.GetString(br.ReadBytes(b));
+                        int enLength = br.ReadInt32();
+                        int cnLength = br.ReadInt32();
+                        string en = Encoding.UTF8.GetString(br.ReadBytes(enLength));
+                        string cn = Encoding.UTF8.GetString(br.ReadBytes(cnLength));
                         // Any kind other than spec or term lands in "topic", including stray UI
                         // kinds.
                         var bucket = kind == KindSpec ? "spec" : kind == KindTerm ? "term" : "topic";
-                        if (string.IsNullOrEmpty(ko) || string.IsNullOrEmpty(cn)) continue;
-                        buckets[bucket][ko] = cn;
+                        if (string.IsNullOrEmpty(en) || string.IsNullOrEmpty(cn)) continue;
+                        buckets[bucket][en] = cn;
                     }
                 }
             }
@@ -190,12 +190,12 @@ namespace PrisaRio
                     foreach (var entry in kv.Value)
                     {
                         if (string.IsNullOrEmpty(entry.Key) || string.IsNullOrEmpty(entry.Value)) continue;
-                        byte[] ko = Encoding.UTF8.GetBytes(entry.Key);
+                        byte[] en = Encoding.UTF8.GetBytes(entry.Key);
                         byte[] cn = Encoding.UTF8.GetBytes(entry.Value);
                         bw.Write((byte)kind);
-                        bw.Write(ko.Length);
+                        bw.Write(en.Length);
                         bw.Write(cn.Length);
-                        bw.Write(ko);
+                        bw.Write(en);
                         bw.Write(cn);
                     }
                 }
@@ -209,12 +209,12 @@ namespace PrisaRio
                     foreach (var entry in kv.Value)
                     {
                         if (string.IsNullOrEmpty(entry.Key) || string.IsNullOrEmpty(entry.Value)) continue;
-                        byte[] ko = Encoding.UTF8.GetBytes(entry.Key);
+                        byte[] en = Encoding.UTF8.GetBytes(entry.Key);
                         byte[] cn = Encoding.UTF8.GetBytes(entry.Value);
                         bw.Write((byte)kind);
-                        bw.Write(ko.Length);
+                        bw.Write(en.Length);
                         bw.Write(cn.Length);
-                        bw.Write(ko);
+                        bw.Write(en);
                         bw.Write(cn);
                     }
                 }
